@@ -41,7 +41,7 @@ namespace Agilent.CalTest.ModuleCommon
             get
             {
                 return GetType().Assembly.GetTypes()
-                    .Where(t => !t.IsAbstract && t.IsDefined(typeof(CalTestAlgorithmAttribute), true))
+                    .Where(t => t.IsDefined(typeof(CalTestAlgorithmAttribute), true))
                     .OrderBy(t => t.GetCustomAttribute<CalTestAlgorithmAttribute>().OperationNumber);
             }
         }

@@ -186,6 +186,9 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Tests
             string[] otherPorts = { "Error RFO 1 0", "Error RF1 1 0", "Error RF2 1 0" };
             Assert.Equal(PrimaryOutcome.Pass, Module(NewBench(otherPorts.Append("Error " + port + " 0.29 0").ToArray())).RunOperation(operation));
             Assert.Equal(PrimaryOutcome.Fail, Module(NewBench(otherPorts.Append("Error " + port + " -0.31 0").ToArray())).RunOperation(operation));
+            // An odd table's last entry stands alone and is checked at its own 5000 MHz, where 0.07 dB/GHz gives 0.35 dB.
+            string[] oddTable = { "FrequencyIndex 10 500 1000 2000 3000 4000 5000", "Error " + port + " 0 0.07" };
+            Assert.Equal(PrimaryOutcome.Fail, Module(NewBench(otherPorts.Concat(oddTable).ToArray())).RunOperation(operation));
         }
 
         /// <summary>Runs a body of the test's in place of an operation, with the base's cal array calls.</summary>

@@ -524,15 +524,15 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
 
             CheckHookup();
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Monologue, String.Format("Freq(MHz)\tSet Power(dBm)\tPower Error\tLower Limit\tUpper Limit"));
-            // Steps by two and uses the midpoint of each pair, so freqIndex + 1 must exist. With
-            // an odd count, the last index runs past the end of the list.
+            // Steps by two and uses the midpoint of each pair. With an odd count, the last entry
+            // has no pair and is checked at its own frequency.
             for (int freqIndex = 0; freqIndex < mFreqIndexArray.Count; freqIndex += 2)
             {
                 if (mFreqIndexArray[freqIndex] >= mDut.MinFrequency_MHz && mFreqIndexArray[freqIndex] <= mDut.MaxFrequency_MHz && (freqIndex == 0 || mFreqIndexArray[freqIndex] != mFreqIndexArray[freqIndex - 1]))//Only do cal if frequency is greater or equal to min Freq
                 {
                     // The midpoint is capped at the maximum frequency and then rounded. Example:
                     // 1000 and 2000 give 1500 MHz.
-                    freq_Mhz = MiscUtils.pround(Math.Min((mFreqIndexArray[freqIndex + 1] + mFreqIndexArray[freqIndex]) / 2, mDut.MaxFrequency_MHz), -3);
+                    freq_Mhz = MiscUtils.pround(Math.Min((mFreqIndexArray[Math.Min(freqIndex + 1, mFreqIndexArray.Count - 1)] + mFreqIndexArray[freqIndex]) / 2, mDut.MaxFrequency_MHz), -3);
                     powerError = verifyPower(freq_Mhz, mVerifyLevel);
                     // Pass or fail comes from the ±0.3 dB limits given here; this loop does not
                     // change Status itself.
@@ -545,7 +545,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
             {
                 if (mFreqIndexArray[freqIndex] >= mDut.MinFrequency_MHz && mFreqIndexArray[freqIndex] <= mDut.MaxFrequency_MHz && (freqIndex == 0 || mFreqIndexArray[freqIndex] != mFreqIndexArray[freqIndex - 1]))//Only do cal if frequency is greater or equal to min Freq
                 {
-                    freq_Mhz = MiscUtils.pround(Math.Min((mFreqIndexArray[freqIndex + 1] + mFreqIndexArray[freqIndex]) / 2, mDut.MaxFrequency_MHz), -3);
+                    freq_Mhz = MiscUtils.pround(Math.Min((mFreqIndexArray[Math.Min(freqIndex + 1, mFreqIndexArray.Count - 1)] + mFreqIndexArray[freqIndex]) / 2, mDut.MaxFrequency_MHz), -3);
                     // Checks at the level expected with the 2 dB attenuator step, so each point
                     // has its own set level, unlike the first loop at the fixed mVerifyLevel.
                     powerError = verifyPower(freq_Mhz, FindMidVPower(freqIndex, 2));

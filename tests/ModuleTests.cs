@@ -87,7 +87,9 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Tests
         public void FailedLookupsThrowTheGenericOrTheDevicesErrorOrGiveNull()
         {
             SubModuleService service = Service(Module(NewBench()));
-            Assert.Equal("SubModuleService could not find a match for X of type ISlugAdjustment",
+            Assert.Equal("SubModuleService could not find a match for DUT of type String",
+                Assert.Throws<Exception>(() => service.GetSubmodule(this, "DUT", typeof(string))).Message);
+            Assert.Equal("The bench has no device named X",
                 Assert.Throws<Exception>(() => service.GetSubmodule(this, "X", typeof(ISlugAdjustment))).Message);
             Assert.Equal("The bench has no device named X",
                 Assert.Throws<Exception>(() => service.GetSubmodule(this, "X", typeof(IPowerSensor), true)).Message);

@@ -46,8 +46,8 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.WrapperServices
 
                     if (result == null)
                     {
-                        // A failure to open the device is swallowed here, so the caller sees only
-                        // the generic "could not find a match" error when throwException is set.
+                        // A failure to open the device is kept, so it is rethrown instead of the
+                        // generic "could not find a match" error when throwException is set.
                         try
                         {
 
@@ -59,6 +59,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.WrapperServices
                         }
                         catch (Exception ex)
                         {
+                            moduleServiceException = ex;
                         }
                     }
                 }

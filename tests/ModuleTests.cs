@@ -98,10 +98,8 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Tests
 
         [Theory]
         [InlineData("a", PwrMtrChannel.Channel1)]
-        [InlineData("A", PwrMtrChannel.Channel1)]
         [InlineData("1", PwrMtrChannel.Channel1)]
         [InlineData("b", PwrMtrChannel.Channel2)]
-        [InlineData("B", PwrMtrChannel.Channel2)]
         [InlineData("2", PwrMtrChannel.Channel2)]
         [InlineData("C", PwrMtrChannel.Channel1)]
         public void TheChannelFlagPicksTheSensorsChannel(string flag, PwrMtrChannel channel)

@@ -29,8 +29,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
             // null reference.
             if (attrs.Length > 0)
             {
-                CalTestAlgorithmAttribute castTo = (CalTestAlgorithmAttribute)attrs[0];
-                mCalTestAttribute = castTo;
+                mCalTestAttribute = (CalTestAlgorithmAttribute)attrs[0];
             }
         }
 
@@ -41,8 +40,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
             Object[] attrs = this.GetType().GetCustomAttributes(typeof(CalTestAlgorithmAttribute), true);
             if (attrs.Length > 0)
             {
-                CalTestAlgorithmAttribute castTo = (CalTestAlgorithmAttribute)attrs[0];
-                mCalTestAttribute = castTo;
+                mCalTestAttribute = (CalTestAlgorithmAttribute)attrs[0];
             }
         }
 
@@ -80,8 +78,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
                 mModifiedCalArrays.Add(calArrayName, calArray);
                 // The copy is separate so later edits to the returned list do not reach the
                 // original kept for restore.
-                List<double> ca = new List<double>(calArray.ToArray());
-                mOriginalCalArrays.Add(calArrayName, ca);
+                mOriginalCalArrays.Add(calArrayName, new List<double>(calArray.ToArray()));
             }
             else
             {
@@ -127,8 +124,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
                 }
                 else
                 {
-                    Exception ex = new Exception(String.Format("Can't write '{0}' array because it was not read with write permissions or has already been stored and needs to be re-opened.", calArrayName));
-                    throw ex;
+                    throw new Exception(String.Format("Can't write '{0}' array because it was not read with write permissions or has already been stored and needs to be re-opened.", calArrayName));
                 }
             }
             else
@@ -156,17 +152,17 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
 
         protected override void ApplyCalArrays()
         {
-            ((ISlugAdjustment)mDut).RefreshCals();
+            mDut.RefreshCals();
         }
 
         protected override void PersistCalArrays()
         {
-            ((ISlugAdjustment)mDut).StoreCalToEeprom();
+            mDut.StoreCalToEeprom();
         }
 
         protected override int GetCalArraySize(string arrayname)
         {
-            return ((ISourceAdjustment)mDut).GetCalArraySize(arrayname);
+            return mDut.GetCalArraySize(arrayname);
         }
 
         protected override void SetCalArraySize(string calArrayName, int size)
@@ -590,8 +586,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
 
             // Error is measured minus set, so a positive value means the output is above the set
             // level.
-            double powerError = MiscUtils.pround(mMeasPower - amplitude, -3);
-            return powerError;
+            return MiscUtils.pround(mMeasPower - amplitude, -3);
 
         }
 

@@ -39,7 +39,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.WrapperServices
                     {
                         if (c is ISlugAdjustment)
                         {
-                            result = c as ISlugAdjustment;
+                            result = c;
                             break;
                         }
                     }

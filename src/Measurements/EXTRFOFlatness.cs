@@ -219,7 +219,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
         protected List<List<double>> mRF2AttenFlatness;
         protected List<double> mMidVpowerArray;
         protected List<List<double>> mAttenFlatnessArray;
-        protected List<double> sixdBCorrecitonArray;
+        protected List<double> sixdBCorrectionArray;
 
         protected SlugNames mNames;
 
@@ -270,9 +270,9 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
             this.Status = PrimaryOutcome.Pass;
             // One zero entry per frequency index, so calPower can index it directly. It needs
             // mFreqIndexArray, so getCal must run first.
-            sixdBCorrecitonArray = new List<double>();
+            sixdBCorrectionArray = new List<double>();
             for (int i = 0; i < mFreqIndexArray.Count; i ++){
-                sixdBCorrecitonArray.Add(0.0);
+                sixdBCorrectionArray.Add(0.0);
             }
         }
 
@@ -357,7 +357,7 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Monologue, String.Format("--Atten Step = 6 --"));
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Monologue, "FREQ(MHz)\tAmpl(dBm)\tMeasPower\tDelta\tnewCorrection");
             // The 6 dB pass must come before the 0 dB and bypass passes because they read
-            // sixdBCorrecitonArray.
+            // sixdBCorrectionArray.
             for (int freqIndex = 0; freqIndex < mFreqIndexArray.Count; freqIndex++)
             {
                 // Skips frequencies outside the instrument's range and repeats of the previous
@@ -434,14 +434,14 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
                 newCorrection = correction + diff;
                 // Keeps the raw 6 dB error per index for the later passes. Indices skipped by the
                 // frequency filter stay 0.
-                sixdBCorrecitonArray[freqIndex] = diff;
+                sixdBCorrectionArray[freqIndex] = diff;
             }
             else
             {
                 // The 0 dB and bypass passes remove the error already folded into the 6 dB
                 // correction at this index, so each path keeps only its own share. This relies on
                 // the 6 dB pass running first, since UserSetup leaves every entry at 0.
-                newCorrection = correction + diff - sixdBCorrecitonArray[freqIndex];
+                newCorrection = correction + diff - sixdBCorrectionArray[freqIndex];
             }
             
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Monologue, String.Format("{0}\t{1}\t{2}\t{3}\t{4}", freq, MidVPower, measPower, diff, newCorrection));

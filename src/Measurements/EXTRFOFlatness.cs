@@ -187,18 +187,18 @@ namespace Agilent.CalTest.Modules.EXTAdjustmentModule.Measurements
     public class EXTRFOFlatness : EXTMeasurementBase
     {
 
-        /// 
-        /// Initializes a new instance of the  class.
-        /// 
+        /// <summary>
+        /// Initializes a new instance of the <see cref="EXTRFOFlatness"/> class.
+        /// </summary>
         public EXTRFOFlatness(IContainer container)
             : base(container)
         {
 
         }
 
-        /// 
-        /// Initializes a new instance of the  class.
-        /// 
+        /// <summary>
+        /// Initializes a new instance of the <see cref="EXTRFOFlatness"/> class.
+        /// </summary>
         public EXTRFOFlatness()
         {
         }
